@@ -83,6 +83,7 @@ namespace PhotomeshWpfControls
                 // through the dispatcher. The position is a 0..1 fraction of the slider width.
                 Dispatcher.Invoke(new Action(() => recCurrentValue.Margin = new Thickness(e.NewPosition * rangeSlider.ActualWidth, 0, 0, 0)));
             };
+            VlcControl.Click += VlcControl_Click;
 
             VlcControl.VlcMediaplayerOptions = new string[] { "--avcodec-hw", "vaapi", "--no-audio" };
 
@@ -510,12 +511,17 @@ namespace PhotomeshWpfControls
                         res.SensorWidth = Double.Parse(txtSensorWidth.Text, CultureInfo.InvariantCulture);
                     }
                     catch { }
+                    try
+                    {
+                        res.PixelSize = Double.Parse(txtPixelSize.Text, CultureInfo.InvariantCulture);
+                    }
+                    catch { }
                 });
 
 
-                // Without focalLength35 the method comes from the combo box. The focal length and
-                // sensor width are parsed from the text boxes; either stays null if it is not a
-                // number.
+                // Without focalLength35 the method comes from the combo box. The focal length,
+                // sensor width and pixel size are parsed from the text boxes; each stays null if it
+                // is not a number.
                 var item = (ComboBoxItem)comboFocalLengthNormalization.SelectedItem;
                 if (item == comboItemFocalLength35)
                 {
@@ -544,7 +550,7 @@ namespace PhotomeshWpfControls
                 // try obtain media length and size
                 if (this.mediaLength == 0)
                 {
-                    var info = FFMpeg.GetVideoInfo(videoPath.FullName, ct);
+                    var info = videoInfo = FFMpeg.GetVideoInfo(videoPath.FullName, ct);
                     videoWidth = info.Width ?? 0; // image width or 0
                     videoHeight = info.Height ?? 0; // image height or 0
                     // If the mediaLength is still 0, the whole video is used with the given step,
