@@ -177,7 +177,8 @@ namespace PhotomeshWpfControls
 
             // Each of the 10 thumbnails gets a tenth of the slider width, with the height scaled
             // to the video aspect. An 800 px slider and a 1920x1080 video give 80x45 thumbnails.
-            var takenWidth = (uint)(rangeSlider.ActualWidth / ThumbnailsCount);
+            // This handler runs on the player's thread, so the width is read on the UI thread.
+            var takenWidth = (uint)(Dispatcher.Invoke(() => rangeSlider.ActualWidth) / ThumbnailsCount);
             var takenHeight = (uint)(takenWidth * (1.0 * videoHeight / videoWidth));
             
             // Frames are taken from the middle of each tenth of the video. A 60000 ms video gives
@@ -194,13 +195,16 @@ namespace PhotomeshWpfControls
                             Action<FFMpeg.OnCreatedEventArgs> OnCreated = (FFMpeg.OnCreatedEventArgs OnCreatedRes) =>
                             {
                                 var takenThumbnails = OnCreatedRes.Files.Select(f => f.FileName).ToList();
-                                thumbnails.AddRange(takenThumbnails);
+                                // Callbacks run on several threads at once, so the list and the
+                                // strip bitmap are each used by one thread at a time.
+                                lock (thumbnails) thumbnails.AddRange(takenThumbnails);
                                 foreach (var thumbnail in takenThumbnails)
                                 {
                                     // The 1-based frame number is read from the trailing "_N.png"
                                     // and decides the x offset in the strip. Thumbnail 1 is drawn
                                     // at 0, thumbnail 2 at takenWidth, and so on.
                                     var index = int.Parse(Regex.Match(thumbnail, "(?<=_)[0-9]{1,}(?=\\.png$)").Value);
+                                    lock (bitmap)
                                     using (Graphics gr = Graphics.FromImage(bitmap))
                                     {
                                         try
@@ -217,7 +221,7 @@ namespace PhotomeshWpfControls
                                     try
                                     {
                                         File.Delete(thumbnail);
-                                        thumbnails.Remove(thumbnail);
+                                        lock (thumbnails) thumbnails.Remove(thumbnail);
                                     }
                                     catch { }
                                 }
@@ -227,7 +231,7 @@ namespace PhotomeshWpfControls
                                 {
                                     try
                                     {
-                                        thumbnailsBrush.ImageSource = (BitmapFrame)new BitmapToImageSourceConverter().Convert(bitmap, typeof(System.Windows.Media.ImageSource), null, CultureInfo.InvariantCulture);
+                                        lock (bitmap) thumbnailsBrush.ImageSource = (BitmapFrame)new BitmapToImageSourceConverter().Convert(bitmap, typeof(System.Windows.Media.ImageSource), null, CultureInfo.InvariantCulture);
                                     }
                                     catch { }
                                 });
@@ -241,6 +245,7 @@ namespace PhotomeshWpfControls
                             conv.TakeSnapshots(videoPath.FullName, startTimeTS, endTimeTS, takenTS, (int)takenWidth, (int)takenHeight, OnCreated, CancellationToken.None);
 
                             // Removes any thumbnails that the callback could not delete.
+                            lock (thumbnails)
                             foreach (var thumbnail in thumbnails.ToList())
                                 try
                                 {
@@ -456,16 +461,11 @@ namespace PhotomeshWpfControls
                     return;
                 }
                 
-                // Standard output is drained before standard error, and both are drained before
-                // waiting for exit.
-                while (process.StandardOutput.Peek() > -1)
-                {
-                    output.Append(process.StandardOutput.ReadLine());
-                }
-                while (process.StandardError.Peek() > -1)
-                {
-                    error.Append(process.StandardError.ReadLine());
-                }
+                // Standard error is read on a task of its own while standard output is read to its
+                // end, so neither pipe fills up and blocks the tool before it exits.
+                var errorText = process.StandardError.ReadToEndAsync();
+                output.Append(process.StandardOutput.ReadToEnd());
+                error.Append(errorText.Result);
 
                 process.WaitForExit();
 
@@ -575,6 +575,8 @@ namespace PhotomeshWpfControls
                         {
                             steps = (long)Math.Round(Double.Parse(txtTakeFPS.Text, CultureInfo.InvariantCulture) * 1000.0); //msec
                         }
+                        // An empty or zero interval takes a frame every 500 ms, as when no step is given.
+                        if (steps <= 0) steps = 500;
                     }));
                 }
             }
