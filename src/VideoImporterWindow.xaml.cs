@@ -141,16 +141,16 @@ namespace PhotomeshWpfControls
                 videoHeight = videoInfo.Height ?? 0; //height not provided
 
                 var shell = ShellObject.FromParsingName(videoPath.FullName);
-                ShellProperty<uint?> prop1 = shell.Properties.GetProperty<uint?>("System.Video.FrameRate");
-                ShellProperty<uint?> prop2 = shell.Properties.GetProperty<uint?>("System.Video.FrameWidth");
-                ShellProperty<uint?> prop3 = shell.Properties.GetProperty<uint?>("System.Video.FrameHeight");
-                if (prop1.Value != null && prop2.Value != null && prop3.Value != null)
+                ShellProperty<uint?> frameRateProperty = shell.Properties.GetProperty<uint?>("System.Video.FrameRate");
+                ShellProperty<uint?> frameWidthProperty = shell.Properties.GetProperty<uint?>("System.Video.FrameWidth");
+                ShellProperty<uint?> frameHeightProperty = shell.Properties.GetProperty<uint?>("System.Video.FrameHeight");
+                if (frameRateProperty.Value != null && frameWidthProperty.Value != null && frameHeightProperty.Value != null)
                 {
                     // The shell frame-rate property is stored in frames per 1000 seconds, so 29970
                     // becomes 29.97 fps.
-                    videoFPS = (float)prop1.Value.Value / (float)1000.0;
-                    videoWidth = prop2.Value.Value;
-                    videoHeight = prop3.Value.Value;
+                    videoFPS = (float)frameRateProperty.Value.Value / (float)1000.0;
+                    videoWidth = frameWidthProperty.Value.Value;
+                    videoHeight = frameHeightProperty.Value.Value;
                 }
                 else
                 {
@@ -435,10 +435,10 @@ namespace PhotomeshWpfControls
         private void CreateSMPT(string inputFilePath, uint width, uint height, string outputPath, Action<bool, string, uint, uint, string> onExit)
         {
             string exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string instuler = Path.Combine(exeDir, @"fuser\FeatureDetect2.unt");
+            string featureToolPath = Path.Combine(exeDir, @"fuser\FeatureDetect2.unt");
             // If the feature tool is not in the "fuser" subfolder, it is looked for next to the
             // assembly.
-            if (!File.Exists(instuler)) instuler = Path.Combine(exeDir, @"FeatureDetect2.unt");
+            if (!File.Exists(featureToolPath)) featureToolPath = Path.Combine(exeDir, @"FeatureDetect2.unt");
             string arguments = $"-if \"{inputFilePath}\" -ols \"{System.IO.Path.GetDirectoryName(outputPath)}\" -iw {width} -ih {height} -iib RGB -iob RGB";
 
             using (Process process = new Process())
@@ -446,9 +446,9 @@ namespace PhotomeshWpfControls
                 System.Text.StringBuilder output = new StringBuilder();
                 System.Text.StringBuilder error = new StringBuilder();
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                process.StartInfo.FileName = instuler;
+                process.StartInfo.FileName = featureToolPath;
                 process.StartInfo.Arguments = arguments;
-                process.StartInfo.FileName = instuler;
+                process.StartInfo.FileName = featureToolPath;
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
@@ -542,7 +542,7 @@ namespace PhotomeshWpfControls
 
             long startPositionMS = 0; //msec
             long endPositionMS = 0; // msec
-            long steps = 0; // msec
+            long stepMS = 0; // msec
             // When an end time is passed in, none of these values are computed here, so they stay
             // 0.
             if (!endTime.HasValue)
@@ -558,7 +558,7 @@ namespace PhotomeshWpfControls
                     this.mediaLength = ((long?)(info.Duration.HasValue ? info.Duration.Value.TotalMilliseconds : 0)) ?? 0;
 
                     endPositionMS = (long)this.mediaLength;
-                    steps = (long)(step.HasValue ? step.Value.TotalMilliseconds : 500);
+                    stepMS = (long)(step.HasValue ? step.Value.TotalMilliseconds : 500);
                 }
                 else
                 {
@@ -573,24 +573,24 @@ namespace PhotomeshWpfControls
 
                         if (!string.IsNullOrEmpty(txtTakeFPS.Text))
                         {
-                            steps = (long)Math.Round(Double.Parse(txtTakeFPS.Text, CultureInfo.InvariantCulture) * 1000.0); //msec
+                            stepMS = (long)Math.Round(Double.Parse(txtTakeFPS.Text, CultureInfo.InvariantCulture) * 1000.0); //msec
                         }
                         // An empty or zero interval takes a frame every 500 ms, as when no step is given.
-                        if (steps <= 0) steps = 500;
+                        if (stepMS <= 0) stepMS = 500;
                     }));
                 }
             }
 
             // An interval longer than the video gives no frames, so nothing is started and
             // OnGeneratedAll never fires.
-            if (steps > this.mediaLength)
+            if (stepMS > this.mediaLength)
             {
                 return;
             }
 
             // This count is the progress bar maximum. For example, 30000..90000 ms at 500 ms steps
             // gives 120.
-            var countFrames = (int)Math.Floor((endPositionMS - startPositionMS) / (double)steps);
+            var countFrames = (int)Math.Floor((endPositionMS - startPositionMS) / (double)stepMS);
 
             res.videoWidth = videoWidth;
             res.videoHeight = videoHeight;
@@ -710,7 +710,7 @@ namespace PhotomeshWpfControls
                 List<IAsyncResult> asyncTasks = conv.TakeSnapshots(videoPath.FullName,
                     TimeSpan.FromMilliseconds(startPositionMS),
                     TimeSpan.FromMilliseconds(endPositionMS),
-                    TimeSpan.FromMilliseconds(steps),
+                    TimeSpan.FromMilliseconds(stepMS),
                     -1,
                     -1,
                     OnCreated, ct);
