@@ -108,7 +108,7 @@ namespace PhotomeshWpfControls
                 case MediaStates.Opening:
                 case MediaStates.Paused:
                 case MediaStates.Stopped:
-                    vlcWpfControl.MediaPlayer.Position = (float)(rangeSlider.LowerValue);
+                    vlcWpfControl.MediaPlayer.Position = (float)rangeSlider.LowerValue;
                     vlcWpfControl.MediaPlayer.Play();
                     break;
                 case MediaStates.Buffering:
@@ -148,7 +148,7 @@ namespace PhotomeshWpfControls
                 {
                     // The shell frame-rate property is stored in frames per 1000 seconds, so 29970
                     // becomes 29.97 fps.
-                    videoFPS = (float)frameRateProperty.Value.Value / (float)1000.0;
+                    videoFPS = frameRateProperty.Value.Value / 1000f;
                     videoWidth = frameWidthProperty.Value.Value;
                     videoHeight = frameHeightProperty.Value.Value;
                 }
@@ -188,9 +188,9 @@ namespace PhotomeshWpfControls
             Action ShowThumbnails = () =>
                         {
                             Bitmap bitmap = new Bitmap((int)(takenWidth * ThumbnailsCount), (int)takenHeight);
-                            System.Collections.Generic.List<string> thumbnails = new List<string>();
+                            List<string> thumbnails = new List<string>();
 
-                            PhotomeshTools.FFMpeg conv = new PhotomeshTools.FFMpeg();
+                            FFMpeg conv = new FFMpeg();
 
                             Action<FFMpeg.OnCreatedEventArgs> OnCreated = (FFMpeg.OnCreatedEventArgs OnCreatedRes) =>
                             {
@@ -231,7 +231,7 @@ namespace PhotomeshWpfControls
                                 {
                                     try
                                     {
-                                        lock (bitmap) thumbnailsBrush.ImageSource = (BitmapFrame)new BitmapToImageSourceConverter().Convert(bitmap, typeof(System.Windows.Media.ImageSource), null, CultureInfo.InvariantCulture);
+                                        lock (bitmap) thumbnailsBrush.ImageSource = (BitmapFrame)new BitmapToImageSourceConverter().Convert(bitmap, typeof(ImageSource), null, CultureInfo.InvariantCulture);
                                     }
                                     catch { }
                                 });
@@ -439,16 +439,15 @@ namespace PhotomeshWpfControls
             // If the feature tool is not in the "fuser" subfolder, it is looked for next to the
             // assembly.
             if (!File.Exists(featureToolPath)) featureToolPath = Path.Combine(exeDir, @"FeatureDetect2.unt");
-            string arguments = $"-if \"{inputFilePath}\" -ols \"{System.IO.Path.GetDirectoryName(outputPath)}\" -iw {width} -ih {height} -iib RGB -iob RGB";
+            string arguments = $"-if \"{inputFilePath}\" -ols \"{Path.GetDirectoryName(outputPath)}\" -iw {width} -ih {height} -iib RGB -iob RGB";
 
             using (Process process = new Process())
             {
-                System.Text.StringBuilder output = new StringBuilder();
-                System.Text.StringBuilder error = new StringBuilder();
+                StringBuilder output = new StringBuilder();
+                StringBuilder error = new StringBuilder();
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo.FileName = featureToolPath;
                 process.StartInfo.Arguments = arguments;
-                process.StartInfo.FileName = featureToolPath;
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
@@ -555,14 +554,14 @@ namespace PhotomeshWpfControls
                     videoHeight = info.Height ?? 0; // image height or 0
                     // If the mediaLength is still 0, the whole video is used with the given step,
                     // or 500 ms when no step is given.
-                    this.mediaLength = ((long?)(info.Duration.HasValue ? info.Duration.Value.TotalMilliseconds : 0)) ?? 0;
+                    this.mediaLength = (long)(info.Duration.HasValue ? info.Duration.Value.TotalMilliseconds : 0);
 
-                    endPositionMS = (long)this.mediaLength;
+                    endPositionMS = this.mediaLength;
                     stepMS = (long)(step.HasValue ? step.Value.TotalMilliseconds : 500);
                 }
                 else
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         // Slider fractions are turned into milliseconds. For example, a 120000 ms
                         // video with the lower thumb at 0.25 starts at 30000 ms. A "0.5" interval
@@ -577,7 +576,7 @@ namespace PhotomeshWpfControls
                         }
                         // An empty or zero interval takes a frame every 500 ms, as when no step is given.
                         if (stepMS <= 0) stepMS = 500;
-                    }));
+                    });
                 }
             }
 
@@ -599,7 +598,7 @@ namespace PhotomeshWpfControls
             () =>
             {
 
-                var uid = VideoImporterWindow.GenerateUID(videoPath.FullName, UseLegacyAuxFileFormat);
+                var uid = GenerateUID(videoPath.FullName, UseLegacyAuxFileFormat);
                 var framePrefix = string.IsNullOrWhiteSpace(uid) ? Path.GetFileNameWithoutExtension(videoPath.Name) : uid;
                 // The doubled braces leave a literal {0} in the template, to be filled with the
                 // frame timestamp later. The "aa" below is only there to get the directory part.
@@ -687,12 +686,12 @@ namespace PhotomeshWpfControls
                     }
                 };
 
-                PhotomeshTools.FFMpeg conv = new PhotomeshTools.FFMpeg();
-                if (!System.IO.Directory.Exists(OutputFolder))
+                FFMpeg conv = new FFMpeg();
+                if (!Directory.Exists(OutputFolder))
                 {
                     try
                     {
-                        System.IO.Directory.CreateDirectory(OutputFolder);
+                        Directory.CreateDirectory(OutputFolder);
                     }
                     catch
                     {
@@ -701,11 +700,11 @@ namespace PhotomeshWpfControls
                 }
 
 
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     Progress.Minimum = 0;
                     Progress.Maximum = countFrames;
-                }));
+                });
 
                 List<IAsyncResult> asyncTasks = conv.TakeSnapshots(videoPath.FullName,
                     TimeSpan.FromMilliseconds(startPositionMS),
