@@ -475,7 +475,7 @@ namespace PhotomeshWpfControls
                     var success = process.ExitCode == 0 && File.Exists(outputPath);
                     onExit?.Invoke(success, inputFilePath, width, height, outputPath);
 
-                    if (!success) throw new Exception(string.Format(CultureInfo.CurrentCulture, "Failed to create SMTP from {0}", inputFilePath));
+                    if (!success) throw new Exception(string.Format(CultureInfo.CurrentCulture, "Failed to create SMPT from {0}", inputFilePath));
                 }
                 catch
                 {
